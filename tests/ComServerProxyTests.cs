@@ -238,11 +238,7 @@ namespace ProgramGateway.Tests
         [Fact]
         public void ReconnectRaisesAFailedLoginWithTheServersText()
         {
-            ComServerProxy proxy = new ComServerProxy();
-            proxy.Set_Appserver("127.0.0.1", this.server.Port);
-            object dataOut;
-            string error;
-            proxy.ProgramLogin(new object[] { "", "clave" }, out dataOut, out error);
+            ComServerProxy proxy = this.Connect("");
             this.server.Restart();
             Assert.Equal("Usuario no válido", Assert.Throws<COMException>(() => proxy.AS_GetProviderNames()).Message);
         }
