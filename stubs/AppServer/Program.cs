@@ -48,9 +48,8 @@ namespace AppServer
             try
             {
                 XmlDictionaryReader reader = request.GetReaderAtBodyContents();
-                bool empty = reader.IsEmptyElement;
                 reader.ReadStartElement(method.Name, Namespace);
-                for (int i = 0; i < parameters.Length && !empty; i++)
+                for (int i = 0; i < parameters.Length; i++)
                 {
                     if (!parameters[i].IsOut)
                     {
@@ -167,9 +166,14 @@ namespace AppServer
             return value as object[] ?? (value == null ? new object[0] : new[] { value });
         }
         
+        private static object[] FirstColumn(string sql, params object[] values)
+        {
+            return Query(sql, values, -1).Select(row => ((object[])row)[0]).ToArray();
+        }
+        
         private static object[] Columns(string providerName)
         {
-            return Query("SELECT name FROM pragma_table_info(?)", new object[] { providerName }, -1).Select(row => ((object[])row)[0]).ToArray();
+            return FirstColumn("SELECT name FROM pragma_table_info(?)", providerName);
         }
         
         private static void Record(string operation, object[] values)
@@ -214,7 +218,7 @@ namespace AppServer
         
         public object AS_GetProviderNames()
         {
-            return string.Join(",", Query("SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name", new object[0], -1).Select(row => ((object[])row)[0]));
+            return string.Join(",", FirstColumn("SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name"));
         }
         
         public object AS_GetParams(string ProviderName, ref object OwnerData)
