@@ -312,6 +312,18 @@ namespace AppServer
     
     public static class Program
     {
+        /// <summary>
+        /// Keeps no channel. Mono's net.tcp listener reads the peer address of each channel it keeps
+        /// before it takes a new connection; after a client aborts its channel that read throws, and
+        /// the new connection is lost.
+        /// </summary>
+        private class AcceptedChannels : SynchronizedCollection<IDuplexSessionChannel>
+        {
+            protected override void InsertItem(int index, IDuplexSessionChannel item)
+            {
+            }
+        }
+        
         public static void Main(string[] args)
         {
             RemoteDataService.Open();
@@ -319,6 +331,9 @@ namespace AppServer
             string address = "net.tcp://127.0.0.1:" + args[0] + "/" + typeof(IRemoteDataService).Name;
             host.AddServiceEndpoint(typeof(IUntypedService), new NetTcpBinding(SecurityMode.None), address);
             host.Open();
+            object listener = host.ChannelDispatchers[0].Listener;
+            listener = listener.GetType().GetField("inner_listener", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(listener);
+            listener.GetType().GetField("accepted_channels", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(listener, new AcceptedChannels());
             Console.WriteLine("AppServer listening on " + address);
             Thread.Sleep(Timeout.Infinite);
         }
