@@ -39,13 +39,13 @@ namespace ProgramGateway
         /// Rebuilds the channel from the last Set_Appserver values and replays the last
         /// ProgramLogin input. The contract requires a session, so a new channel starts logged out
         /// and must log in before any retry. Both Set_Appserver and ProgramLogin must have run
-        /// before this is reached. A login result of 1 is raised as a COM error carrying the
-        /// service's error text.
+        /// before this is reached. A login result of 1, or a login that faulted the new channel, is
+        /// raised as a COM error carrying the error text.
         /// </summary>
         private void InicializaServer()
         {
             this.Set_Appserver(this.g_valueA, this.g_valueB);
-            if ((this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1))
+            if ((this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1) || (((System.ServiceModel.IClientChannel)(this.com)).State == System.ServiceModel.CommunicationState.Faulted))
             {
                 throw new COMException(this.g_Txterror);
             }
@@ -327,8 +327,8 @@ namespace ProgramGateway
             catch (System.ServiceModel.CommunicationException raise)
             {
                 // A dropped link or a timeout is not thrown. The method returns 0 with the reason
-                // in p_txtError and 0 in p_data_out. Because of this, the reconnect check in
-                // InicializaServer, which only throws on 1, does not raise in this case.
+                // in p_txtError and 0 in p_data_out. InicializaServer raises it when the channel has
+                // faulted.
                 p_data_out = 0;
                 p_txtError = raise.Message;
                 return 0;
@@ -565,12 +565,17 @@ namespace ProgramGateway
         
         /// <summary>
         /// The endpoint values are kept so InicializaServer can rebuild the channel later. Each
-        /// call replaces the current channel with a new one, which starts without a login.
+        /// call aborts the current channel and replaces it with a new one, which starts without a
+        /// login.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             this.g_valueA = valueA;
             this.g_valueB = valueB;
+            if ((this.com != null))
+            {
+                ((System.ServiceModel.IClientChannel)(this.com)).Abort();
+            }
             this.com = new ServiceWrapper<ProgramGateway.ServiceReference.IRemoteDataService>(valueA, valueB).Channel;
         }
         
