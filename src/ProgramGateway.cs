@@ -28,8 +28,8 @@ namespace ProgramGateway
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
         
         public ComServerProxy()
         {
@@ -44,7 +44,7 @@ namespace ProgramGateway
         /// </summary>
         private void InicializaServer()
         {
-            this.Set_Appserver(this.g_valueA, this.g_valueB);
+            this.Set_Appserver(this.g_host, this.g_port);
             if ((this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1) || (((System.ServiceModel.IClientChannel)(this.com)).State == System.ServiceModel.CommunicationState.Faulted))
             {
                 throw new COMException(this.g_Txterror);
@@ -324,13 +324,13 @@ namespace ProgramGateway
             {
                 throw new COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException raise)
+            catch (System.ServiceModel.CommunicationException c)
             {
                 // A dropped link or a timeout is not thrown. The method returns 0 with the reason
                 // in p_txtError and 0 in p_data_out. InicializaServer raises it when the channel has
                 // faulted.
                 p_data_out = 0;
-                p_txtError = raise.Message;
+                p_txtError = c.Message;
                 return 0;
             }
             catch (TimeoutException t)
@@ -568,15 +568,15 @@ namespace ProgramGateway
         /// call aborts the current channel and replaces it with a new one, which starts without a
         /// login.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            this.g_valueA = valueA;
-            this.g_valueB = valueB;
+            this.g_host = host;
+            this.g_port = port;
             if ((this.com != null))
             {
                 ((System.ServiceModel.IClientChannel)(this.com)).Abort();
             }
-            this.com = new ServiceWrapper<ProgramGateway.ServiceReference.IRemoteDataService>(valueA, valueB).Channel;
+            this.com = new ServiceWrapper<ProgramGateway.ServiceReference.IRemoteDataService>(host, port).Channel;
         }
         
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -615,7 +615,7 @@ namespace ProgramGateway
         /// Must be called before any other member, because every call goes through the channel it
         /// creates.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         System.DateTime BuscarFechaServidor();
