@@ -75,7 +75,7 @@ namespace ProgramGateway
             {
                 throw new COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException c)
+            catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
                 object result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -85,7 +85,7 @@ namespace ProgramGateway
                 }
                 return result;
             }
-            catch (TimeoutException t)
+            catch (TimeoutException)
             {
                 this.InicializaServer();
                 object result = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -118,7 +118,7 @@ namespace ProgramGateway
                 Params = "";
             }
             object[] parametros;
-            if ((Params is object[]) && ((Params is System.DBNull) == false))
+            if ((Params is object[]))
             {
                 parametros = ((object[])(Params));
             }
@@ -139,7 +139,7 @@ namespace ProgramGateway
             {
                 throw new COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException c)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // The same parametros array is resent on retry, including any changes the failed
                 // call may have made through ref.
@@ -148,7 +148,7 @@ namespace ProgramGateway
                 Params = "";
                 return result;
             }
-            catch (TimeoutException t)
+            catch (TimeoutException)
             {
                 this.InicializaServer();
                 object result = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
@@ -185,7 +185,7 @@ namespace ProgramGateway
             {
                 throw new COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException c)
+            catch (System.ServiceModel.CommunicationException)
             {
                 // Only a dropped link is retried here. A timeout is reported to the client with
                 // the inactivity text and is not retried.
@@ -212,7 +212,7 @@ namespace ProgramGateway
             {
                 throw new COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException c)
+            catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
                 return com.AS_GetProviderNames();
@@ -237,7 +237,7 @@ namespace ProgramGateway
             {
                 throw new COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException c)
+            catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
                 return this.com.AS_GetParams(ProviderName, ref OwnerData);
@@ -262,7 +262,7 @@ namespace ProgramGateway
             {
                 throw new COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException c)
+            catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
                 return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -474,8 +474,7 @@ namespace ProgramGateway
             try
             {
                 object[] d_pDataIN = ((object[])(pDataIN));
-                int resultado = this.com.GenerarRMT(d_pDataIN);
-                return resultado;
+                return this.com.GenerarRMT(d_pDataIN);
             }
             catch (System.ServiceModel.FaultException ex)
             {
@@ -539,7 +538,7 @@ namespace ProgramGateway
             {
                 throw new COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException c)
+            catch (System.ServiceModel.CommunicationException)
             {
                 this.InicializaServer();
                 object[] d_pDataIN = ((object[])(pDataIN));
@@ -548,7 +547,7 @@ namespace ProgramGateway
                 pDataOUT = d_pDataOUT;
                 return resultado;
             }
-            catch (TimeoutException t)
+            catch (TimeoutException)
             {
                 this.InicializaServer();
                 object[] d_pDataIN = ((object[])(pDataIN));
@@ -597,7 +596,7 @@ namespace ProgramGateway
                 }
                 else
                 {
-                    ((System.ServiceModel.ICommunicationObject)(((System.ServiceModel.IClientChannel)(this.com)))).Close();
+                    ((System.ServiceModel.IClientChannel)(this.com)).Close();
                 }
             }
         }
